@@ -1,0 +1,26 @@
+using InformerNew.Pages;
+using Microsoft.Maui.Dispatching;
+using Newtonsoft.Json;
+
+namespace InformerNew.Utils
+{
+	public static class InformerSettingsUtils
+	{
+        private static IDispatcherTimer _notificationTimer;
+        private static Window Window;
+
+		/// <summary>
+		/// Does nothing, even when the settings Id is set.
+		/// </summary>
+		public static void PrepareApplication(Services.UserDataService UserDataService)
+		{
+			if (UserDataService.Settings.Id != Guid.Empty)
+			{
+			}
+		}
+
+		public static void SubscribeToClosingEvent()
+		{
+		}
+	}
+}
