@@ -1,4 +1,4 @@
-using InformerNew.Pages.Work_with_calls;
+using InformerNew.Converters;
 using InformerNew.Services;
 using Newtonsoft.Json;
 

@@ -2,6 +2,7 @@ using InformerNew.Pages;
 using InformerNew.Services;
 using InformerNew.Services.Credentials;
 using InformerNew.Utils;
+using InformerNew.ViewModel;
 using System;
 using System.IO;
 

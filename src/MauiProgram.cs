@@ -1,6 +1,5 @@
 using CommunityToolkit.Maui;
 using InformerNew.Converters;
-using InformerNew.Dto;
 using InformerNew.MacCatalyst;
 using InformerNew.Pages;
 using InformerNew.Services;

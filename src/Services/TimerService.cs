@@ -9,7 +9,7 @@ namespace InformerNew.Services
 		private static UserDataService UserDataService { get; set; }
 
 		/// <summary>
-		/// Creates the timer without starting it; the caller must call Start.
+		/// Creates the timer and starts it.
 		/// </summary>
 		public static void InitTimer(UserDataService userDataService)
 		{
@@ -23,6 +23,7 @@ namespace InformerNew.Services
 				// CountOfExpiredActivities.
 				userDataService.NotificationService?.ShowNotificationAsync("Просроченные активности", $"У вас есть {userDataService.CountOfExpiredActivities} не выполненых активностей!", "Отложить");
 			};
+			_notificationTimer.Start();
 		}
 	}
 }

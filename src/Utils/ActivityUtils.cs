@@ -1,4 +1,3 @@
-using InformerNew.Dto;
 using InformerNew.Services;
 using InformerNew.ViewModel;
 using Newtonsoft.Json;
