@@ -107,8 +107,10 @@ namespace UIKit
 						entry.Text = parts[1];
 					break;
 				case "click":
-					var n = rest.LastIndexOf(' ') is var j and > 0 && int.TryParse(rest[(j + 1)..], out var k) ? k : 1;
-					var text = n > 1 || rest.EndsWith(" 1") ? rest[..rest.LastIndexOf(' ')] : rest;
+					var last = rest.LastIndexOf(' ');
+					var numbered = last > 0 && int.TryParse(rest[(last + 1)..], out _);
+					var text = numbered ? rest[..last] : rest;
+					var n = numbered ? int.Parse(rest[(last + 1)..]) : 1;
 					var button = controls.Select(c => c.Control).OfType<Button>().Where(b => b.Text == text).Skip(n - 1).FirstOrDefault();
 					var item = AppKit.NSStatusBar.SystemStatusBar.Items.LastOrDefault(t => t.Title == text);
 					if (button != null)

@@ -143,11 +143,6 @@ namespace InformerNew.Tests
 			Assert.True(_thread.Join(TimeSpan.FromSeconds(30)), "the program did not end");
 		}
 
-		public List<string> Output
-		{
-			get { lock (_output) return _output.ToList(); }
-		}
-
 		void Add(string line)
 		{
 			lock (_output)

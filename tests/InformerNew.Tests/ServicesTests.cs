@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using InformerNew.Services;
 
 namespace InformerNew.Tests
