@@ -17,7 +17,8 @@ var files = new ConcurrentDictionary<string, byte[]>();
 const string WebSocketPath = "/0/informer/live";
 
 JsonNode Data() => JsonNode.Parse(File.ReadAllText(dataFile));
-JsonNode User(JsonNode data, HttpContext context) => data["users"].AsArray().First(u => (string)u["login"] == sessions[context.Request.Cookies["BPMSESSIONID"]]);
+string Login(HttpContext context) => sessions[context.Request.Cookies["BPMSESSIONID"]];
+JsonNode User(JsonNode data, HttpContext context) => data["users"].AsArray().First(u => (string)u["login"] == Login(context));
 async Task<JsonNode> Body(HttpRequest request) => JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync());
 
 app.UseWebSockets();
@@ -88,7 +89,7 @@ app.MapPost("/0/rest/ValmevioInformerSettingsService/ChangeSettings", async (Htt
 app.MapPost("/0/rest/ValmevioInformerSettingsService/CreateWebSocketMessage", async (HttpContext context) =>
 {
 	var message = Encoding.UTF8.GetBytes((await new StreamReader(context.Request.Body).ReadToEndAsync()).TrimEnd());
-	var login = sessions[context.Request.Cookies["BPMSESSIONID"]];
+	var login = Login(context);
 	var sent = 0;
 	foreach (var socket in sockets.Where(s => s.Value == login && s.Key.State == WebSocketState.Open).Select(s => s.Key))
 	{
@@ -103,7 +104,7 @@ app.Map(WebSocketPath, async (HttpContext context) =>
 	if (!context.WebSockets.IsWebSocketRequest)
 		return Results.BadRequest();
 	using var socket = await context.WebSockets.AcceptWebSocketAsync();
-	sockets[socket] = sessions[context.Request.Cookies["BPMSESSIONID"]];
+	sockets[socket] = Login(context);
 	var buffer = new byte[1024];
 	try
 	{
