@@ -21,8 +21,8 @@ public partial class MainPage : ContentPage
         this.BindingContext = _viewModel;
         InitializeComponent();
 
-        // Saved credentials start an automatic sign-in before the form is built, so the form is
-        // locked from the start while it runs.
+        // Saved credentials start an automatic sign-in, and the form is locked from the start while
+        // it runs.
         var credentials = _CredentialsService.LoadCredentials();
 
         if (credentials != null)
@@ -32,18 +32,23 @@ public partial class MainPage : ContentPage
             _viewModel.IsInputEnabled = false;
             _viewModel.IsButtonEnabled = false;
             _viewModel.IsLoadingVisible = true;
-            try
+            // The sign-in runs once the page is up and is awaited, so a failure reaches the catch,
+            // which shows the error and unlocks the form.
+            Dispatcher.Dispatch(async () =>
             {
-                ProceedLogInAsync(credentials);
-            }
-            catch(Exception e)
-            {
-                Log("Error while proceed logging by settings." + e.Message + "\n" + e.StackTrace);
-                DisplayAlert("Ошибка", "Произошла ошибка: " + e.Message, "Готово");
-                _viewModel.IsInputEnabled = true;
-                _viewModel.IsButtonEnabled = true;
-                _viewModel.IsLoadingVisible = false;
-            }
+                try
+                {
+                    await ProceedLogInAsync(credentials);
+                }
+                catch(Exception e)
+                {
+                    Log("Error while proceed logging by settings." + e.Message + "\n" + e.StackTrace);
+                    DisplayAlert("Ошибка", "Произошла ошибка: " + e.Message, "Готово");
+                    _viewModel.IsInputEnabled = true;
+                    _viewModel.IsButtonEnabled = true;
+                    _viewModel.IsLoadingVisible = false;
+                }
+            });
         }
         Label title = new Label
         {
@@ -303,6 +308,9 @@ public partial class MainPage : ContentPage
             {
                 await DisplayAlert("Ошибка", "При подготовке приложения произошла ошибка. Текст ошибки: " + e.Message, "Готово");
                 Log("While preparing app, something went wrong: " + e.Message + "\n" + e.StackTrace);
+                _viewModel.IsInputEnabled = true;
+                _viewModel.IsButtonEnabled = true;
+                _viewModel.IsLoadingVisible = false;
             }
         }
         else

@@ -322,8 +322,10 @@ public class ActivitiesPage : ContentPage
 
         _activities = _activitiesSorted;
 
-        // Sets a new list object every tick, so the view gets fresh items each second.
-        _resultsListView.ItemsSource = _activities;
+        // The view gets the new list only when the fetch counted a change, so an unchanged list
+        // keeps its scroll position and selection.
+        if (_needReload)
+            _resultsListView.ItemsSource = _activities;
 
         _needReload = false;
     }

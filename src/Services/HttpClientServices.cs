@@ -25,7 +25,8 @@ namespace InformerNew.Services
 		}
 
 		/// <summary>
-		/// Returns the server's Success flag; HTTP errors throw instead of returning false.
+		/// Returns the server's Success flag; an unreachable server or an HTTP error status returns
+		/// false as well.
 		/// </summary>
 		public bool SaveLogSettings(bool isLogEnabled, string path)
 		{
@@ -41,17 +42,24 @@ namespace InformerNew.Services
 			webRequest2.Accept = "application/json";
 			webRequest2.ContentType = "application/json";
 			webRequest2.Headers.Add("BPMCSRF", _csrfToken);
-			using (Stream requestStream = webRequest2.GetRequestStream())
-			using (StreamWriter streamWriter = new StreamWriter(requestStream))
+			try
 			{
-				streamWriter.WriteLine(json);
+				using (Stream requestStream = webRequest2.GetRequestStream())
+				using (StreamWriter streamWriter = new StreamWriter(requestStream))
+				{
+					streamWriter.WriteLine(json);
+				}
+				using (WebResponse response = webRequest2.GetResponse())
+				using (Stream responseStream = response.GetResponseStream())
+				using (StreamReader reader = new StreamReader(responseStream))
+				{
+					var data = new Result<UserSettingsResponseDto>(){Code = ResponseResultCode.Success, Response = JsonConvert.DeserializeObject<UserSettingsResponseDto>(reader.ReadToEnd())};
+					return data.Response.ChangeSettingsResult.Success;
+				}
 			}
-			using (WebResponse response = webRequest2.GetResponse())
-			using (Stream responseStream = response.GetResponseStream())
-			using (StreamReader reader = new StreamReader(responseStream))
+			catch (WebException)
 			{
-				var data = new Result<UserSettingsResponseDto>(){Code = ResponseResultCode.Success, Response = JsonConvert.DeserializeObject<UserSettingsResponseDto>(reader.ReadToEnd())};
-				return data.Response.ChangeSettingsResult.Success;
+				return false;
 			}
 		}
 		/// <summary>
@@ -150,8 +158,8 @@ namespace InformerNew.Services
 				client.DefaultRequestHeaders.Add("BPMCSRF", _csrfToken);
 
 				HttpResponseMessage response = await client.PostAsync(_bpmUrl + url, content);
-				// A non-success status throws HttpRequestException, which falls to the generic
-				// catch and becomes Error.
+				// A non-success status throws HttpRequestException, whose status code picks
+				// Unauthorized, GatewayTimeout or Error below.
 				response.EnsureSuccessStatusCode();
 				string responseBody = await response.Content.ReadAsStringAsync();
 
@@ -161,9 +169,9 @@ namespace InformerNew.Services
 					Response = typeof(T) == typeof(string) ? (T)Convert.ChangeType(responseBody, typeof(T)) : JsonConvert.DeserializeObject<T>(responseBody)
 				};
 			}
-			catch (WebException http)
+			catch (HttpRequestException http)
 			{
-				switch (((HttpWebResponse)http.Response).StatusCode)
+				switch (http.StatusCode)
 				{
 					case HttpStatusCode.Unauthorized:
 						{
@@ -214,9 +222,9 @@ namespace InformerNew.Services
 					Response = typeof(T) == typeof(string)? (T)Convert.ChangeType(responseBody, typeof(T)) : JsonConvert.DeserializeObject<T>(responseBody)
 				};
 			}
-			catch (WebException http)
+			catch (HttpRequestException http)
 			{
-				switch (((HttpWebResponse)http.Response).StatusCode)
+				switch (http.StatusCode)
 				{
 					case HttpStatusCode.Unauthorized:
 						{

@@ -67,9 +67,9 @@ namespace InformerNew.Services
 					var html = await GetInitPageAsync(IsFramework);
 					return ParseUserSettings(html);
 				}
+				// Any other exception, such as a page that could not be fetched, goes to the caller.
+				throw;
 			}
-			// Any other exception gives a null result.
-			return null;
 		}
 
 		#endregion

@@ -32,6 +32,8 @@ namespace InformerNew.View
 					{
 						RowDefinitions =
 							{
+								new RowDefinition { Height = GridLength.Auto },
+								new RowDefinition { Height = GridLength.Auto },
 								new RowDefinition { Height = GridLength.Auto }
 							},
 						ColumnDefinitions =
@@ -91,11 +93,10 @@ namespace InformerNew.View
 							await Browser.OpenAsync(dataStorage.BpmUrl + "/0/Nui/ViewModule.aspx#CardModuleV2/ActivityPageV2/edit/" + activity.Id.ToString());
 						}
 					};
-					grid.Add(btn, 2, 2);
+					grid.Add(btn, 1, 2);
 					var titleStackLayout = new StackLayout()
 					{
-						Padding = 10,
-						Children = { titleLabel, startDateLabel, endTimeLabel, btn }
+						Padding = 10
 					};
 					grid.Padding = new Thickness(10);
 					grid.Margin = new Thickness(0, 5, 0, 5);

@@ -34,11 +34,22 @@ namespace InformerNew.Tests
 			Assert.Equal(["Позвонить клиенту", "Отправить счёт", "Встреча с партнёром", "Подготовить договор"], Titles(rows));
 			Assert.Equal("row #FFFFFF: label \"Встреча с партнёром\"", rows[8]);
 			Assert.Equal("button \"Настройки логирования\"", rows.Last());
+			var list = Application.Current.Windows[0].Navigation.ModalStack.Last().GetVisualTreeDescendants().OfType<ListView>().Single();
+			var row = (Grid)Application.Current.Dispatcher.DispatchAsync(() => ((ViewCell)list.ItemTemplate.CreateContent()).View).Result;
+			Assert.All(row.Children.Cast<Element>(), control =>
+				Assert.True(control.Parent == row && Grid.GetRow(control) < row.RowDefinitions.Count && Grid.GetColumn(control) < row.ColumnDefinitions.Count));
 
 			_crm.AddActivity("Согласовать смету", new DateTime(2029, 5, 1));
 			_crm.Edit(data => data["activities"].AsArray().RemoveAt(0));
 			Thread.Sleep(2500);
 			Assert.Equal(["Отправить счёт", "Согласовать смету", "Встреча с партнёром", "Подготовить договор"], Titles(_informer.Show()));
+
+			_crm.Edit(data => data["activities"].AsArray().RemoveAt(1));
+			Thread.Sleep(2000);
+			var shown = list.ItemsSource;
+			Thread.Sleep(1500);
+			Assert.Same(shown, list.ItemsSource);
+			Assert.Equal(3, shown.Cast<object>().Count());
 		}
 
 		[Fact]
@@ -96,6 +107,11 @@ namespace InformerNew.Tests
 			var page = (ContentPage)Application.Current.Windows[0].Navigation.ModalStack.Last();
 			Application.Current.Dispatcher.Dispatch(() => page.GetVisualTreeDescendants().OfType<Entry>().First().Text = "");
 			_informer.Type("click Сохранить");
+			Assert.Equal("[alert] Ошибка | При сохранении произошла ошибка. | Готово", _informer.WaitFor("[alert] Ошибка"));
+			_informer.WaitFor("[screen] ActivitiesPage");
+
+			_crm.Edit(data => data["users"].AsArray().RemoveAt(0));
+			_informer.Type("click Настройки логирования", "click Выбрать папку", folder, "click Сохранить");
 			Assert.Equal("[alert] Ошибка | При сохранении произошла ошибка. | Готово", _informer.WaitFor("[alert] Ошибка"));
 			_informer.WaitFor("[screen] ActivitiesPage");
 		}

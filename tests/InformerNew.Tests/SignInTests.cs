@@ -67,7 +67,14 @@ namespace InformerNew.Tests
 			Assert.Contains("entry \"Имя пользователя\" = \"anna\"", informer.Show());
 			Assert.False(File.Exists(Informer.CredentialsFile(_crm)));
 
+			var settings = _crm.Read()["users"][0]["settings"];
+			_crm.Edit(data => data["users"][0].AsObject().Remove("settings"));
 			informer.SignIn(_crm);
+			Assert.StartsWith("[alert] Ошибка | При подготовке приложения произошла ошибка.", informer.WaitFor("[alert]"));
+			Assert.Contains("button \"Войти\"", informer.Show());
+
+			_crm.Edit(data => data["users"][0]["settings"] = settings.DeepClone());
+			informer.Type("click Войти");
 			informer.WaitFor("[screen] ActivitiesPage");
 		}
 
@@ -88,11 +95,19 @@ namespace InformerNew.Tests
 				first.SignIn(_crm);
 				first.WaitFor("[screen] ActivitiesPage");
 			}
-			using var informer = new Informer(_crm);
-			var form = informer.Show();
-			Assert.Contains("button \"Войти\" disabled", form);
-			Assert.Contains("spinner shown", form);
-			informer.WaitFor("[screen] ActivitiesPage");
+			using (var informer = new Informer(_crm))
+			{
+				var form = informer.Show();
+				Assert.Contains("button \"Войти\" disabled", form);
+				Assert.Contains("spinner shown", form);
+				informer.WaitFor("[screen] ActivitiesPage");
+			}
+
+			var saved = File.ReadAllText(Informer.CredentialsFile(_crm));
+			File.WriteAllText(Informer.CredentialsFile(_crm), saved.Replace(_crm.Url, "http://127.0.0.1:9"));
+			using var unreachable = new Informer(_crm);
+			Assert.StartsWith("[alert] Ошибка | Произошла ошибка: ", unreachable.WaitFor("[alert]"));
+			Assert.Contains("button \"Войти\"", unreachable.Show());
 		}
 
 		[Fact]
