@@ -14,7 +14,7 @@ public partial class MainPage : ContentPage
     MainPageViewModel _viewModel = new();
     AuthUtils _authUtils = new();
     WebSocketService _webSocketService = new();
-    CredentialsService _CredentialsService = new();
+    CredentialsService _credentialsService = new();
 
     public MainPage()
     {
@@ -23,7 +23,7 @@ public partial class MainPage : ContentPage
 
         // Saved credentials start an automatic sign-in, and the form is locked from the start while
         // it runs.
-        var credentials = _CredentialsService.LoadCredentials();
+        var credentials = _credentialsService.LoadCredentials();
 
         if (credentials != null)
         {
@@ -282,9 +282,9 @@ public partial class MainPage : ContentPage
     /// Auth returns null when the credentials are rejected. On success, each step below reads
     /// fields set by the steps before it, so their order matters.
     /// </summary>
-    private async Task ProceedLogInAsync(Credentials settings)
+    private async Task ProceedLogInAsync(Credentials credentials)
     {
-        _userDataService = _authUtils.Auth(settings.Login, settings.Password, settings.Uri, settings.IsNtlm);
+        _userDataService = _authUtils.Auth(credentials.Login, credentials.Password, credentials.Uri, credentials.IsNtlm);
 
         if (_userDataService != null)
         {

@@ -36,9 +36,9 @@ public class ActivitiesPage : ContentPage
     List<GetActivitiesResult> _activities;
     
     public bool isActivityMode = true;
-    public ActivitiesPage(UserDataService ds)
+    public ActivitiesPage(UserDataService userDataService)
     {
-        _userDataService = ds;
+        _userDataService = userDataService;
         // Registers this page as the service's current page before the helpers below are built
         // from the same service.
         _userDataService.CurrentPage = this;
@@ -56,18 +56,18 @@ public class ActivitiesPage : ContentPage
 
       
 
-        var testButton = new Button
+        var settingsButton = new Button
         {
             Text = "Настройки логирования",
             HorizontalOptions = LayoutOptions.End,
             VerticalOptions = LayoutOptions.Center
         };
 
-        testButton.Clicked += OnButtonClicked;
+        settingsButton.Clicked += OnSettingsButtonClicked;
 
-        var testStackLayout = new StackLayout
+        var settingsStackLayout = new StackLayout
         {
-            Children = { testButton },
+            Children = { settingsButton },
             BackgroundColor = Colors.LightGray, 
             Padding = new Thickness(10),        
             HorizontalOptions = LayoutOptions.FillAndExpand, 
@@ -84,8 +84,8 @@ public class ActivitiesPage : ContentPage
         Grid.SetRow(resultsStackLayout, 0); 
         grid.Children.Add(resultsStackLayout);
 
-        Grid.SetRow(testStackLayout, 1); 
-        grid.Children.Add(testStackLayout);
+        Grid.SetRow(settingsStackLayout, 1); 
+        grid.Children.Add(settingsStackLayout);
 
         
         Content = grid;
@@ -120,7 +120,7 @@ public class ActivitiesPage : ContentPage
     /// <summary>
     /// Builds a new settings page on every click and shows it modally.
     /// </summary>
-    private async void OnButtonClicked(object sender, EventArgs e)
+    private async void OnSettingsButtonClicked(object sender, EventArgs e)
     {
 
         Color pageBackgroundColor = Color.FromArgb("#F5E7E1");
@@ -262,7 +262,7 @@ public class ActivitiesPage : ContentPage
        
 
         var activities = await _activityUtils.GetActivitiesAsync();
-        int NewTasksCount = 0;
+        int newTasksCount = 0;
         bool someChanges = false;
 
         if (_activities != null)
@@ -274,7 +274,7 @@ public class ActivitiesPage : ContentPage
                 if (activityInList == null)
                 { 
                     someChanges = true;
-                    NewTasksCount++;
+                    newTasksCount++;
                 }
                 else
                 {
@@ -291,36 +291,36 @@ public class ActivitiesPage : ContentPage
             _needReload = true;
         }
 
-        List<GetActivitiesResult> _activitiesSorted = new List<GetActivitiesResult>();
+        List<GetActivitiesResult> activitiesSorted = new List<GetActivitiesResult>();
         foreach(var x in activities.OrderBy(x=>x.DueDate))
         {
-            _activitiesSorted.Add(x);
+            activitiesSorted.Add(x);
         }
 
         // Due exactly now is not overdue yet.
-        int ExpiredActivitiesCount = _activitiesSorted.Where(x => x.DueDate < DateTime.Now).Count();
+        int expiredActivitiesCount = activitiesSorted.Where(x => x.DueDate < DateTime.Now).Count();
         // Any change in the overdue count triggers a notification, including a drop. For example,
         // 3 overdue falling to 2 reports 2.
-        if (_userDataService.CountOfExpiredActivities != ExpiredActivitiesCount || NewTasksCount>0)
+        if (_userDataService.CountOfExpiredActivities != expiredActivitiesCount || newTasksCount>0)
         {
             // Only the overdue count changed, so only that count is shown and stored.
-            if ( (_userDataService.CountOfExpiredActivities != ExpiredActivitiesCount) && NewTasksCount == 0)
+            if ( (_userDataService.CountOfExpiredActivities != expiredActivitiesCount) && newTasksCount == 0)
             {                
-                _userDataService.NotificationService.ShowNotificationAsync("Активности", $"У вас есть {ExpiredActivitiesCount} просроченных задач.", "Отложить напоминание");
-                _userDataService.CountOfExpiredActivities = ExpiredActivitiesCount;
+                _userDataService.NotificationService.ShowNotificationAsync("Активности", $"У вас есть {expiredActivitiesCount} просроченных задач.", "Отложить напоминание");
+                _userDataService.CountOfExpiredActivities = expiredActivitiesCount;
             }
-            else if(NewTasksCount != 0 && _userDataService.CountOfExpiredActivities == ExpiredActivitiesCount)
+            else if(newTasksCount != 0 && _userDataService.CountOfExpiredActivities == expiredActivitiesCount)
             {
-                _userDataService.NotificationService.ShowNotificationAsync("Активности", $"У вас есть {NewTasksCount} новых задач.", "Отложить напоминание");
+                _userDataService.NotificationService.ShowNotificationAsync("Активности", $"У вас есть {newTasksCount} новых задач.", "Отложить напоминание");
             }
-            else if ((_userDataService.CountOfExpiredActivities != ExpiredActivitiesCount) || NewTasksCount > 0)
+            else if ((_userDataService.CountOfExpiredActivities != expiredActivitiesCount) || newTasksCount > 0)
             {
-                _userDataService.NotificationService.ShowNotificationAsync("Активности", $"У вас есть {NewTasksCount} новых задач и {ExpiredActivitiesCount} просроченных.", "Отложить напоминание");
-                _userDataService.CountOfExpiredActivities = ExpiredActivitiesCount;
+                _userDataService.NotificationService.ShowNotificationAsync("Активности", $"У вас есть {newTasksCount} новых задач и {expiredActivitiesCount} просроченных.", "Отложить напоминание");
+                _userDataService.CountOfExpiredActivities = expiredActivitiesCount;
             }
         }
 
-        _activities = _activitiesSorted;
+        _activities = activitiesSorted;
 
         // The view gets the new list only when the fetch counted a change, so an unchanged list
         // keeps its scroll position and selection.

@@ -36,20 +36,20 @@ namespace InformerNew.Services
 				IsLogEnabled = isLogEnabled
 			};
 			var json = Newtonsoft.Json.JsonConvert.SerializeObject(dto);
-			HttpWebRequest webRequest2 = (HttpWebRequest)WebRequest.Create(_bpmUrl + "/0/rest/ValmevioInformerSettingsService/ChangeSettings");
-			webRequest2.Method = "POST";
-			webRequest2.CookieContainer = _cookieContainer;
-			webRequest2.Accept = "application/json";
-			webRequest2.ContentType = "application/json";
-			webRequest2.Headers.Add("BPMCSRF", _csrfToken);
+			HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(_bpmUrl + "/0/rest/ValmevioInformerSettingsService/ChangeSettings");
+			webRequest.Method = "POST";
+			webRequest.CookieContainer = _cookieContainer;
+			webRequest.Accept = "application/json";
+			webRequest.ContentType = "application/json";
+			webRequest.Headers.Add("BPMCSRF", _csrfToken);
 			try
 			{
-				using (Stream requestStream = webRequest2.GetRequestStream())
+				using (Stream requestStream = webRequest.GetRequestStream())
 				using (StreamWriter streamWriter = new StreamWriter(requestStream))
 				{
 					streamWriter.WriteLine(json);
 				}
-				using (WebResponse response = webRequest2.GetResponse())
+				using (WebResponse response = webRequest.GetResponse())
 				using (Stream responseStream = response.GetResponseStream())
 				using (StreamReader reader = new StreamReader(responseStream))
 				{
@@ -92,18 +92,18 @@ namespace InformerNew.Services
 		/// </summary>
 		public string SendWebSocketMessage(string message)
 		{
-            HttpWebRequest webRequest2 = (HttpWebRequest)WebRequest.Create(_bpmUrl + "/0/rest/ValmevioInformerSettingsService/CreateWebSocketMessage");
-			webRequest2.Method = "POST";
-			webRequest2.CookieContainer = _cookieContainer;
-			webRequest2.Accept = "application/json";
-			webRequest2.ContentType = "application/json";
-			webRequest2.Headers.Add("BPMCSRF", _csrfToken);
-			using (Stream requestStream = webRequest2.GetRequestStream())
+            HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(_bpmUrl + "/0/rest/ValmevioInformerSettingsService/CreateWebSocketMessage");
+			webRequest.Method = "POST";
+			webRequest.CookieContainer = _cookieContainer;
+			webRequest.Accept = "application/json";
+			webRequest.ContentType = "application/json";
+			webRequest.Headers.Add("BPMCSRF", _csrfToken);
+			using (Stream requestStream = webRequest.GetRequestStream())
 			using (StreamWriter streamWriter = new StreamWriter(requestStream))
 			{
 				streamWriter.WriteLine(message);
 			}
-			using (WebResponse response = webRequest2.GetResponse())
+			using (WebResponse response = webRequest.GetResponse())
 			using (Stream responseStream = response.GetResponseStream())
 			{
 				return "";
@@ -114,17 +114,17 @@ namespace InformerNew.Services
 		/// </summary>
 		public string SendFile(string url, Stream fileStream)
 		{
-			HttpWebRequest webRequest2 = (HttpWebRequest)WebRequest.Create(_bpmUrl + url);
-			webRequest2.Method = "POST";
-			webRequest2.CookieContainer = _cookieContainer;
-			webRequest2.ContentType = "image/jpeg";
-			webRequest2.Headers.Add("BPMCSRF", _csrfToken);
-			webRequest2.Headers.Add("Content-Disposition", "attachment");
-			webRequest2.ContentLength = fileStream.Length;
-			webRequest2.Headers.Add("Content-Range", $"bytes 0-{fileStream.Length - 1}/{fileStream.Length}");
+			HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(_bpmUrl + url);
+			webRequest.Method = "POST";
+			webRequest.CookieContainer = _cookieContainer;
+			webRequest.ContentType = "image/jpeg";
+			webRequest.Headers.Add("BPMCSRF", _csrfToken);
+			webRequest.Headers.Add("Content-Disposition", "attachment");
+			webRequest.ContentLength = fileStream.Length;
+			webRequest.Headers.Add("Content-Range", $"bytes 0-{fileStream.Length - 1}/{fileStream.Length}");
 
 			// Записываем данные файла в поток запроса
-			using (Stream requestStream = webRequest2.GetRequestStream())
+			using (Stream requestStream = webRequest.GetRequestStream())
 			{
 				// The stream is rewound so a stream that was already read still uploads in full.
 				fileStream.Position = 0;
@@ -132,7 +132,7 @@ namespace InformerNew.Services
 			}
 
 			// Получаем ответ от сервера
-			using (WebResponse response = webRequest2.GetResponse())
+			using (WebResponse response = webRequest.GetResponse())
 			using (Stream responseStream = response.GetResponseStream())
 			{
 				return "";

@@ -45,8 +45,8 @@ namespace InformerNew.Services
 		{
             // A failed request leaves Response null, and reading the result then throws
             // NullReferenceException.
-            var sett = (await HttpClientServices.GetRequestAsync<InformerSettingsDto>("/0/rest/ValmevioInformerSettingsService/GetSettingsByUser")).Response;
-            return sett.GetSettingsByUserResult;
+            var settings = (await HttpClientServices.GetRequestAsync<InformerSettingsDto>("/0/rest/ValmevioInformerSettingsService/GetSettingsByUser")).Response;
+            return settings.GetSettingsByUserResult;
 		}
 
 
@@ -76,15 +76,15 @@ namespace InformerNew.Services
 
 		private BpmUserSettings ParseUserSettings(string html)
 		{
-			var v1 = html.IndexOf("var sysValues = ", StringComparison.Ordinal);
-			var v2 = html.IndexOf(";", v1, StringComparison.Ordinal);
+			var sysValuesStart = html.IndexOf("var sysValues = ", StringComparison.Ordinal);
+			var sysValuesEnd = html.IndexOf(";", sysValuesStart, StringComparison.Ordinal);
 			// 16 is the length of "var sysValues = ", so the slice is the JSON object up to the
 			// first ';'.
-			var r = JObject.Parse(html.Substring(v1 + 16, v2 - v1 - 16));
-			var valueCurrentContact = r["CURRENT_USER_CONTACT"];
+			var sysValues = JObject.Parse(html.Substring(sysValuesStart + 16, sysValuesEnd - sysValuesStart - 16));
+			var valueCurrentContact = sysValues["CURRENT_USER_CONTACT"];
 			var displayVal = valueCurrentContact["displayValue"];
 			var val = valueCurrentContact["value"];
-			var res = new BpmUserSettings
+			var userSettings = new BpmUserSettings
 			{
 				CurrentContact = new BpmUserSettings.Contact(){
 					Id = Guid.Parse(val.ToString()),
@@ -92,21 +92,21 @@ namespace InformerNew.Services
 				}
 			};
 
-			var v3 = html.IndexOf("BPMSoft.serviceUrl = ", StringComparison.Ordinal);
-			var v4 = html.IndexOf(";", v3, StringComparison.Ordinal);
+			var serviceUrlStart = html.IndexOf("BPMSoft.serviceUrl = ", StringComparison.Ordinal);
+			var serviceUrlEnd = html.IndexOf(";", serviceUrlStart, StringComparison.Ordinal);
             // 22 is the length of "BPMSoft.serviceUrl = " plus one for the opening quote, and 23
             // also drops the closing quote before ';'.
-            var serviceUrl = html.Substring(v3 + 22, v4 - v3 - 23);
-            res.WebSocketServiceUrl = serviceUrl;
+            var serviceUrl = html.Substring(serviceUrlStart + 22, serviceUrlEnd - serviceUrlStart - 23);
+            userSettings.WebSocketServiceUrl = serviceUrl;
 
-			return res;
+			return userSettings;
 		}
 
-		private async Task<string> GetInitPageAsync(bool IsNetFramework)
+		private async Task<string> GetInitPageAsync(bool isNetFramework)
 		{
 			// The first endpoint serves the page with inline scripts; the second is tried after
 			// the first fails to parse.
-			if (IsNetFramework)
+			if (isNetFramework)
 			{
 				var responseInitPage = await HttpClientServices.GetRequestAsync<string>("/0/Nui/ViewModule.aspx");
 				return responseInitPage.Response;

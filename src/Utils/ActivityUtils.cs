@@ -7,11 +7,11 @@ namespace InformerNew.Utils
 {
 	public class ActivityUtils
 	{
-		UserDataService _UserDataService { get; set; }
+		UserDataService _userDataService { get; set; }
 
-		public ActivityUtils(UserDataService ds)
+		public ActivityUtils(UserDataService userDataService)
 		{
-			_UserDataService = ds;
+			_userDataService = userDataService;
 		}
 
 		/// <summary>
@@ -22,8 +22,8 @@ namespace InformerNew.Utils
 			string url = "/0/rest/ValmevioInformerSettingsService/GetActivities";
 			// The JSON body is built by hand, which works here only because a Guid contains no
 			// characters that need escaping.
-			string reqBody = "{\"userId\":\"" + _UserDataService.UserSettings.CurrentContact.Id.ToString() + "\"}";
-			HttpClientServices.Result<GetActivities>? res = (await _UserDataService.HttpClientServices.PostRequestAsync<GetActivities>(url, reqBody));
+			string reqBody = "{\"userId\":\"" + _userDataService.UserSettings.CurrentContact.Id.ToString() + "\"}";
+			HttpClientServices.Result<GetActivities>? res = (await _userDataService.HttpClientServices.PostRequestAsync<GetActivities>(url, reqBody));
 			try
 			{
 				// A failed request leaves Response null, which throws here and is caught below as

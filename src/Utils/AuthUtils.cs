@@ -84,7 +84,7 @@ namespace InformerNew.Utils
 						var responseCookies2 = responseCookies.GetCookies(new Uri(requestUrl));
 						if (responseCookies2["BPMCSRF"] != null)
 						{
-							var crds = new Credentials(){
+							var credentials = new Credentials(){
 								Login = username,
 								Password = password,
 								Uri = url,
@@ -92,7 +92,7 @@ namespace InformerNew.Utils
 							};
 							// The BPMCSRF value becomes the header token that every later request
 							// sends.
-							return new UserDataService(responseCookies2["BPMCSRF"].Value, responseCookies, crds);
+							return new UserDataService(responseCookies2["BPMCSRF"].Value, responseCookies, credentials);
 						}
 
 						return null;

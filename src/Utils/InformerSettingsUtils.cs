@@ -12,9 +12,9 @@ namespace InformerNew.Utils
 		/// <summary>
 		/// Does nothing, even when the settings Id is set.
 		/// </summary>
-		public static void PrepareApplication(Services.UserDataService UserDataService)
+		public static void PrepareApplication(Services.UserDataService userDataService)
 		{
-			if (UserDataService.Settings.Id != Guid.Empty)
+			if (userDataService.Settings.Id != Guid.Empty)
 			{
 			}
 		}

@@ -17,7 +17,7 @@ namespace InformerNew.View
 	public static class ActivityListView
 	{
 		public static ListView
-			GetActivityListView(UserDataService dataStorage
+			GetActivityListView(UserDataService userDataService
 			)
 		{
 			var listView = new ListView()
@@ -90,7 +90,7 @@ namespace InformerNew.View
 						{
 							// The task card URL is BpmUrl plus the fixed card path plus the task
 							// Guid.
-							await Browser.OpenAsync(dataStorage.BpmUrl + "/0/Nui/ViewModule.aspx#CardModuleV2/ActivityPageV2/edit/" + activity.Id.ToString());
+							await Browser.OpenAsync(userDataService.BpmUrl + "/0/Nui/ViewModule.aspx#CardModuleV2/ActivityPageV2/edit/" + activity.Id.ToString());
 						}
 					};
 					grid.Add(btn, 1, 2);
