@@ -213,7 +213,7 @@ public partial class MainPage : ContentPage
         Grid layout = new Grid
         {
             Padding = new Thickness(20),
-            Background = (Brush) Colors.White, // Make the Grid itself opaque
+            Background = Colors.White, // Make the Grid itself opaque
             RowDefinitions =
             {
                 new RowDefinition { Height = GridLength.Auto },  // Логотип

@@ -37,7 +37,6 @@ namespace InformerNew
 				{
 					macCatalystLifecycleBuilder.WillTerminate((e) =>
 					{
-						Application.Current.Windows[0].Page.GetType();
 						if (Application.Current.Windows[0].Page.GetType() == typeof(ActivitiesPage))
 						{
 

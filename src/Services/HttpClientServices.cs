@@ -53,8 +53,7 @@ namespace InformerNew.Services
 				using (Stream responseStream = response.GetResponseStream())
 				using (StreamReader reader = new StreamReader(responseStream))
 				{
-					var data = new Result<UserSettingsResponseDto>(){Code = ResponseResultCode.Success, Response = JsonConvert.DeserializeObject<UserSettingsResponseDto>(reader.ReadToEnd())};
-					return data.Response.ChangeSettingsResult.Success;
+					return JsonConvert.DeserializeObject<UserSettingsResponseDto>(reader.ReadToEnd()).ChangeSettingsResult.Success;
 				}
 			}
 			catch (WebException)
@@ -68,10 +67,8 @@ namespace InformerNew.Services
 		/// </summary>
 		public string DownloadFile(string url, string filename, string destinationPath)
 		{
-			string ResponseXml = "";
-			var certificates = _cookieContainer;
 			HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
-			webRequest.CookieContainer = certificates;
+			webRequest.CookieContainer = _cookieContainer;
 			using (var response = (HttpWebResponse)webRequest.GetResponse())
 			using (Stream responseStream = response.GetResponseStream())
 			{
@@ -83,7 +80,7 @@ namespace InformerNew.Services
 					}
 				}
 			}
-			return ResponseXml;
+			return "";
 		}
 
 		/// <summary>
@@ -190,7 +187,7 @@ namespace InformerNew.Services
 						}
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				errorCode = ResponseResultCode.Error;
 			}
@@ -243,7 +240,7 @@ namespace InformerNew.Services
 						}
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				errorCode = ResponseResultCode.Error;
 			}

@@ -23,14 +23,14 @@ namespace InformerNew.Utils
 			// The JSON body is built by hand, which works here only because a Guid contains no
 			// characters that need escaping.
 			string reqBody = "{\"userId\":\"" + _userDataService.UserSettings.CurrentContact.Id.ToString() + "\"}";
-			HttpClientServices.Result<GetActivities>? res = (await _userDataService.HttpClientServices.PostRequestAsync<GetActivities>(url, reqBody));
+			HttpClientServices.Result<GetActivities> res = await _userDataService.HttpClientServices.PostRequestAsync<GetActivities>(url, reqBody);
 			try
 			{
 				// A failed request leaves Response null, which throws here and is caught below as
 				// a null result.
-				return res.Response.GetActivitiesResult.Cast<GetActivitiesResult>().ToList();
+				return res.Response.GetActivitiesResult.ToList();
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				return null;
 			}

@@ -23,7 +23,6 @@ namespace InformerNew.Utils
 			HttpWebRequest request;
 			CookieContainer cookies;
 			string requestUrl;
-			var responseCookies = new CookieContainer();
 			// Both branches send the same request, so isNtlm only ends up stored in the saved
 			// credentials.
 			if (isNtlm)
@@ -80,9 +79,8 @@ namespace InformerNew.Utils
 					{
 						// The cookies are read from the container attached to the request, where
 						// the response has stored them.
-						responseCookies = cookies;
-						var responseCookies2 = responseCookies.GetCookies(new Uri(requestUrl));
-						if (responseCookies2["BPMCSRF"] != null)
+						var responseCookies = cookies.GetCookies(new Uri(requestUrl));
+						if (responseCookies["BPMCSRF"] != null)
 						{
 							var credentials = new Credentials(){
 								Login = username,
@@ -92,7 +90,7 @@ namespace InformerNew.Utils
 							};
 							// The BPMCSRF value becomes the header token that every later request
 							// sends.
-							return new UserDataService(responseCookies2["BPMCSRF"].Value, responseCookies, credentials);
+							return new UserDataService(responseCookies["BPMCSRF"].Value, cookies, credentials);
 						}
 
 						return null;

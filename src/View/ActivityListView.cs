@@ -51,7 +51,6 @@ namespace InformerNew.View
 						FontSize = 20,
 					};
 					titleLabel.SetBinding(Label.TextProperty, "Title");
-					CultureInfo _cultureInfo = new CultureInfo("ru-RU");
 					grid.Add(titleLabel, 0, 0);
 					var startDateLabel = new Label
 					{
