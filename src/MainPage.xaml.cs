@@ -338,12 +338,12 @@ public partial class MainPage : ContentPage
         await this.Navigation.PushModalAsync(contentPage);
     }
 
-    private void Log(string s)
+    private void Log(string message)
     {
         // This log always goes to informer.log in the temp folder, apart from Settings.LogPath, so
         // it works before any settings are loaded. Each call appends one line.
         string logFilePath = Path.Combine(Path.GetTempPath(), "informer.log");
-        File.AppendAllText(logFilePath, s + Environment.NewLine);
+        File.AppendAllText(logFilePath, message + Environment.NewLine);
     }
 
     private void SetupTrayIcon()

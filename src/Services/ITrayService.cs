@@ -13,7 +13,7 @@ namespace InformerNew.Services
         /// <summary>
         /// Takes the WebSocket status as free text.
         /// </summary>
-        void SetWebSocketStatus(string s);
+        void SetWebSocketStatus(string status);
 
     }
 

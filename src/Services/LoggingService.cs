@@ -13,13 +13,13 @@ namespace InformerNew.Services
 		/// Each line is appended to informer.log in LogPath; if that directory is missing, the
 		/// error is written to informer.log in the temp folder instead.
 		/// </summary>
-		public void Log(string s)
+		public void Log(string message)
 		{
 			if (IsEnabled)
 			{
 				try
 				{
-					File.AppendAllText(Path.Combine(LogPath,"informer.log"), s + "\n");
+					File.AppendAllText(Path.Combine(LogPath,"informer.log"), message + "\n");
 				}
 				catch(DirectoryNotFoundException ex)
 				{

@@ -16,9 +16,7 @@ namespace InformerNew.View
 	/// </summary>
 	public static class ActivityListView
 	{
-		public static ListView
-			GetActivityListView(UserDataService userDataService
-			)
+		public static ListView GetActivityListView(UserDataService userDataService)
 		{
 			var listView = new ListView()
 			{

@@ -27,9 +27,9 @@ namespace InformerNew.MacCatalyst
 		/// <summary>
 		/// May be called from any thread; the title changes on the main thread.
 		/// </summary>
-		public void SetWebSocketStatus(string s)
+		public void SetWebSocketStatus(string status)
 		{
-			_status = s;
+			_status = status;
 			MainThread.BeginInvokeOnMainThread(ShowStatus);
 		}
 
